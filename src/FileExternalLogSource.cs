@@ -8,8 +8,8 @@ namespace RedExternal {
     private const string LOG_FILE_NAME = "run_log_";
     private const string LOG_FILE_EXTENSION = ".txt";
     private const int MAX_LOG_FILES = 100;
-    private const string TALBEVIK_LOG_DIRECTORY_NAME = "\\TalbeVikGameLogs";
-    private const string PREINIT_LOGFILE_NAME = "\\PreInitLog.txt";
+    private const string TALBEVIK_LOG_DIRECTORY_NAME = "/TalbeVikGameLogs";
+    private const string PREINIT_LOGFILE_NAME = "/PreInitLog.txt";
 
     private static readonly char[] s_logFileNameSplitChars = new[] { '_', '.' };
     private static readonly string s_logFileSearchFormat = LOG_FILE_NAME + "*" + LOG_FILE_EXTENSION;
@@ -112,7 +112,7 @@ namespace RedExternal {
 
       // With "run_log_7.txt" as the highest existing file this returns "run_log_8.txt"; with none
       // it returns "run_log_1.txt".
-      return $"{logDirectoryFullPath}\\{LOG_FILE_NAME}{largestLogNumber + 1}{LOG_FILE_EXTENSION}";
+      return $"{logDirectoryFullPath}/{LOG_FILE_NAME}{largestLogNumber + 1}{LOG_FILE_EXTENSION}";
       
     }
 
