@@ -69,8 +69,12 @@ namespace RedExternal.Tests {
       RedDebug.Initialize(source, isDisabled, new List<string> { "Game", "AI" }, tagsForRunLog);
     }
 
+    private string RunLogPath(int number) {
+      return Path.Combine(m_logFolder, $"run_log_{number}.txt");
+    }
+
     private string RunLog(int number) {
-      return File.ReadAllText(Path.Combine(m_logFolder, $"run_log_{number}.txt"));
+      return File.ReadAllText(RunLogPath(number));
     }
 
     [Fact]
@@ -140,7 +144,7 @@ namespace RedExternal.Tests {
       RedDebug.Shutdown();
 
       // Only a closed file can be opened with no sharing.
-      using (new FileStream(Path.Combine(m_logFolder, "run_log_1.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
+      using (new FileStream(RunLogPath(1), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
       }
       Assert.Equal($"first{NL}last{NL}", RunLog(1));
     }
@@ -176,10 +180,10 @@ namespace RedExternal.Tests {
     public void NewRunLogDeletesOldestOfHundredAndLeavesFilesWithoutNumber() {
       Directory.CreateDirectory(m_logFolder);
       for (int number = 1; number <= 100; number++) {
-        File.WriteAllText(Path.Combine(m_logFolder, $"run_log_{number}.txt"), "");
-        File.SetLastWriteTime(Path.Combine(m_logFolder, $"run_log_{number}.txt"), DateTime.Now.AddHours(-1).AddSeconds(number));
+        File.WriteAllText(RunLogPath(number), "");
+        File.SetLastWriteTime(RunLogPath(number), DateTime.Now.AddHours(-1).AddSeconds(number));
       }
-      File.SetLastWriteTime(Path.Combine(m_logFolder, "run_log_50.txt"), DateTime.Now.AddDays(-2));
+      File.SetLastWriteTime(RunLogPath(50), DateTime.Now.AddDays(-2));
       string noNumber = Path.Combine(m_logFolder, "run_log_old.txt");
       File.WriteAllText(noNumber, "old");
       File.SetLastWriteTime(noNumber, DateTime.Now.AddDays(-3));
@@ -190,9 +194,9 @@ namespace RedExternal.Tests {
       RedDebug.Shutdown();
 
       Assert.Equal($"latest{NL}", RunLog(100));
-      Assert.False(File.Exists(Path.Combine(m_logFolder, "run_log_50.txt")));
-      Assert.True(File.Exists(Path.Combine(m_logFolder, "run_log_1.txt")));
-      Assert.True(File.Exists(Path.Combine(m_logFolder, "run_log_101.txt")));
+      Assert.False(File.Exists(RunLogPath(50)));
+      Assert.True(File.Exists(RunLogPath(1)));
+      Assert.True(File.Exists(RunLogPath(101)));
       Assert.Equal("old", File.ReadAllText(noNumber));
     }
 
