@@ -56,6 +56,8 @@ namespace RedExternal {
 
       try {
         Instance.m_knownTags = tagList;
+        // A run log left open by an earlier Initialize is closed before the new source replaces it.
+        Instance.CloseExternalLog();
         Instance.m_externalLogSource = outputSrc;
 
         //attach our log handler
@@ -162,7 +164,7 @@ namespace RedExternal {
 
 
     /// <summary>
-    /// Shows only the given tag: every other known tag is marked filtered.
+    /// Hides only the given tag from the console: every other known tag is marked filtered.
     /// </summary>
     public static void SetAllButTagFiltered(string tag) {
       if (Instance.m_knownTags == null || Instance.m_filteredTags == null) {

@@ -137,9 +137,10 @@ namespace RedExternal.Tests {
     }
 
     [Fact]
-    public void ShutdownClosesTheRunLog() {
+    public void InitializeAgainAndShutdownCloseTheRunLog() {
       Initialize(new FileExternalLogSource(), new List<string> { "Game" });
       RedDebug.Log("Game", "first");
+      Initialize(new FileExternalLogSource(), new List<string> { "Game" });
       RedDebug.Log("Game", "last");
       RedDebug.Shutdown();
 
