@@ -35,11 +35,11 @@ namespace RedExternal {
               //unity search pattern is greedy so it can find other files
               string logNumber = Path.GetFileName(logFileFullPath).Split(s_logFileNameSplitChars)[2];
               //remember our largest log number
-              int num = int.Parse(logNumber);
+              int parsedLogNumber = int.Parse(logNumber);
               // Only numbers above zero count, so a "run_log_0.txt" file is never picked and null
               // means no usable file exists.
-              if (num > latestLogNumber) {
-                latestLogNumber = num;
+              if (parsedLogNumber > latestLogNumber) {
+                latestLogNumber = parsedLogNumber;
                 latestLogFilename = logFileFullPath;
               }
             } catch {
@@ -75,9 +75,9 @@ namespace RedExternal {
             string logNumber = Path.GetFileName(logFileFullPath).Split(s_logFileNameSplitChars)[2];
             
             //remember our largest log number
-            int num = int.Parse(logNumber);
-            if (num > largestLogNumber) {
-              largestLogNumber = num;
+            int parsedLogNumber = int.Parse(logNumber);
+            if (parsedLogNumber > largestLogNumber) {
+              largestLogNumber = parsedLogNumber;
             }
             
             //remember the file datetime to delete the oldest
